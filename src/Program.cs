@@ -23,19 +23,23 @@ namespace WebServer
             try
             {
                 // Writes gacutil.exe and the WebHost assembly into the system folder first,
-                // because SetupWebHostDll installs from exactly those paths.
-                InitLibrary();
-                if (!WebHostFileIsExists)
+                // because SetupWebHostDll installs from exactly those paths. Without a Windows
+                // system folder (Mono on Linux) this is passed over: the WebHost build installs
+                // the assembly into Mono's GAC.
+                if (Environment.SystemDirectory != "")
                 {
-                    SetupWebHostDll();
+                    InitLibrary();
+                    if (!WebHostFileIsExists)
+                    {
+                        SetupWebHostDll();
+                    }
                 }
                 int port = 0, m = 0;
                 string virpath = "/", ppath = "", img = "";
                 foreach (string arg in args)
                 {
                     // An argument of exactly three characters gets "0", so a bare "-p:" means a
-                    // random port. An argument shorter than three characters makes Substring
-                    // throw, and the outer catch shows that message.
+                    // random port. An argument shorter than three characters matches no prefix.
                     string value = "0";
                     if (arg.Length > 3)
                     {
@@ -43,7 +47,7 @@ namespace WebServer
                     }
 
                     // Unrecognised prefixes are ignored.
-                    switch (arg.Substring(0, 3))
+                    switch (arg.Length < 3 ? arg : arg.Substring(0, 3))
                     {
                         case "-p:":
                             if (!int.TryParse(value, out port))
