@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -12,23 +13,29 @@ namespace WebServer.Tests
     {
         static readonly string Site = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "example");
 
-        // Runs WelveVo's entry point on a UI thread of its own, as the program would run it.
-        static Thread Start(params string[] args)
+        static readonly BlockingCollection<Action> Runs = new BlockingCollection<Action>();
+
+        static ProgramTests()
         {
-            Thread main = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }));
-            main.SetApartmentState(ApartmentState.STA);
-            main.Start();
-            return main;
+            Environment.SetEnvironmentVariable("MONO_BROWSER_ENGINE", "webkit");
+            // Mono's WinForms posts to the first thread that used it, so all runs share one UI thread, as in the program.
+            Thread ui = new Thread(() => { foreach (Action run in Runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
+        // Runs WelveVo's entry point on that thread; the event is set when the program ends.
+        static ManualResetEvent Start(params string[] args)
+        {
+            ManualResetEvent ended = new ManualResetEvent(false);
+            Runs.Add(() => { typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args }); ended.Set(); });
+            return ended;
         }
 
         static Form WaitForWindow()
         {
-            for (int i = 0; i < 600; i++)
-            {
-                if (Application.OpenForms.Count > 0) return Application.OpenForms[0];
-                Thread.Sleep(100);
-            }
-            throw new TimeoutException("no window opened");
+            for (int i = 0; i < 600 && Application.OpenForms.Count == 0; i++) Thread.Sleep(100);
+            return Application.OpenForms[0];
         }
 
         static void Close(Form window)
@@ -43,38 +50,52 @@ namespace WebServer.Tests
         [InlineData("出错", "-m:.", "-p:80")]
         public void BadArgumentsShowABoxAndStartNothing(string caption, params string[] args)
         {
-            Thread main = Start(args);
+            ManualResetEvent ended = Start(args);
             Form box = WaitForWindow();
             string shown = box.Text;
             Close(box);
             Assert.Equal(caption, shown);
-            Assert.True(main.Join(10000), "the program went on after the box");
+            Assert.True(ended.WaitOne(10000), "the program went on after the box");
         }
 
-        [Fact]
-        public void ServesTheSiteUntilTheWindowCloses()
+        static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
+            return port;
+        }
 
-            Thread main = Start("-m:" + Site, "-v:Test", "-p:" + port);
+        [Fact]
+        public void ServesTheSiteUntilTheWindowCloses()
+        {
+            int port = FreePort();
+            ManualResetEvent ended = Start("-m:" + Site, "-v:Test", "-p:" + port);
             Form window = WaitForWindow();
             string url = "http://localhost:" + port + "/Test";
-            string page;
-            try
-            {
-                page = new WebClient().DownloadString(url + "?n=7");
-            }
-            finally
-            {
-                Close(window);
-            }
+            string page = new WebClient().DownloadString(url + "?n=7");
+            Close(window);
             Assert.Contains("<title>WelveVo /Test</title>", page);
             Assert.Contains("7 × 7 = 49", page);
-            Assert.True(main.Join(10000), "the program went on after its window closed");
+            Assert.True(ended.WaitOne(10000), "the program went on after its window closed");
             Assert.Throws<WebException>(() => new WebClient().DownloadString(url));
+        }
+
+        [Fact]
+        public void ShowsThePageOnceItHasLoaded()
+        {
+            ManualResetEvent ended = Start("-m:" + Site, "-v:Test");
+            Form window = WaitForWindow();
+            Control browser = window.Controls[0];
+            for (int i = 0; i < 300 && !browser.Visible; i++) Thread.Sleep(100);
+            string title = window.Text;
+            bool splash = window.BackgroundImage != null;
+            Close(window);
+            ended.WaitOne(10000);
+            Assert.Equal("WelveVo /Test", title);
+            Assert.False(splash, "the splash stayed");
+            Assert.True(browser.Visible, "the browser stayed hidden");
         }
     }
 }
