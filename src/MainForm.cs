@@ -81,7 +81,8 @@ namespace WebServer
         /// </summary>
         private void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
-            this.BackgroundImage = null;
+            // Disposes the splash as it leaves, which releases its image file.
+            using (Image splash = this.BackgroundImage) this.BackgroundImage = null;
             this.Text = webBrowser1.Document.Title;
             webBrowser1.Visible = true;
         }

@@ -163,6 +163,7 @@ namespace WebServer
                 // Waits for gacutil to finish so the assembly is installed before the server type
                 // is first used.
                 p.WaitForExit();
+                p.Close();
             }
             catch (Exception err)
             {
