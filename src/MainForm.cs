@@ -65,10 +65,10 @@ namespace WebServer
         {
             InitializeComponent();
 
-            // 'Create the server
+            // Create the server
             _server = new Microsoft.VisualStudio.WebHost.Server(_port, _virpath, _ppath);
 
-            // 'Start the server
+            // Start the server
             ((Microsoft.VisualStudio.WebHost.Server)_server).Start();
             m_url = string.Format("http://localhost:{0}{1}", _port, _virpath);
         }

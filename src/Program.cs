@@ -90,7 +90,7 @@ namespace WebServer
                 {
                     if (port == 0)
                     {
-                        // 'Get a random unused port
+                        // Get a random unused port
                         port = GetFreePort();
                     }
 
@@ -123,7 +123,7 @@ namespace WebServer
             }
             finally
             {
-                // 'Stop the server
+                // Stop the server
                 if (server != null)
                 {
                     StopServer(server);
