@@ -140,7 +140,7 @@ namespace WebServer
             get { string windir = Environment.SystemDirectory; windir = windir.Substring(0, windir.LastIndexOf("\\")); return windir; }
         }
         static string AssemblyDirectory { get { return WindowsDirectory + "\\assembly"; } }
-        static string CurrentApplictionPath { get { return Directory.GetCurrentDirectory(); } }
+        static string CurrentApplicationPath { get { return Directory.GetCurrentDirectory(); } }
 
         static bool WebHostFileIsExists
         {
