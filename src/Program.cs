@@ -137,7 +137,7 @@ namespace WebServer
         {
             // Strips the last folder from the system directory, for example C:\Windows\System32
             // becomes C:\Windows.
-            get { string windir = Environment.SystemDirectory; windir = windir.Substring(0, windir.LastIndexOf("\\")); return windir; }
+            get { string windir = Environment.SystemDirectory; return windir.Substring(0, windir.LastIndexOf("\\")); }
         }
         static string AssemblyDirectory { get { return WindowsDirectory + "\\assembly"; } }
         static string CurrentApplicationPath { get { return Directory.GetCurrentDirectory(); } }
