@@ -14,7 +14,7 @@ namespace WebServer
         IContainer components;
 
         string m_url;
-         WebBrowser webBrowser1;
+        WebBrowser webBrowser1;
 
         protected override void Dispose(Boolean disposing)
         {
